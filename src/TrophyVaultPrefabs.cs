@@ -68,7 +68,7 @@ namespace BrareZa
       // Attempt to load custom icon from embedded Base64 resource
       try
       {
-        Sprite customIcon = GetCustomPieceIcon();
+        Sprite customIcon = GetCustomPieceIcon() ?? IconRenderer.Render(VaultPrefab);
         if (customIcon != null)
         {
           piece.m_icon = customIcon;
@@ -163,7 +163,7 @@ namespace BrareZa
         piece.m_resources = reqs.ToArray();
         piece.m_category = Piece.PieceCategory.Furniture;
 
-        GameObject wbPrefab = ObjectDB.instance.GetItemPrefab("piece_workbench");
+        GameObject wbPrefab = ZNetScene.instance?.GetPrefab("piece_workbench");
         if (wbPrefab != null)
         {
           piece.m_craftingStation = wbPrefab.GetComponent<CraftingStation>();
