@@ -380,15 +380,14 @@ public class Player : Humanoid
     public enum RequirementMode
     {
         CanBuild,
-        IsKnown,
-        CanAlmostBuild
+        IsKnown
     }
 
     public static Player m_localPlayer;
 
     public EffectList m_pickupEffects = new EffectList();
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
-    private CraftingStation m_currentStation;
+    private CraftingStation m_currentStation = null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1)

@@ -23,11 +23,17 @@ namespace BrareZa.Tests
         private static void Click(string path) => Window.Find(path).GetComponent<Button>().onClick.Invoke();
         private static bool DetailOpen => Window.Find("DetailModal").gameObject.activeSelf;
 
-        private static string[] SlotNames => Window.Find("ScrollView/Content").Cast<Transform>()
-            .Where(slot => slot.gameObject.activeSelf).Select(slot => slot.Find("Name").GetComponent<TextMeshProUGUI>().text).ToArray();
+        private static Transform[] Slots
+        {
+            get
+            {
+                Transform content = Window.Find("ScrollView/Content");
+                return Enumerable.Range(0, content.childCount).Select(content.GetChild).Where(slot => slot.gameObject.activeSelf).ToArray();
+            }
+        }
 
-        private static Transform Slot(string name) => Window.Find("ScrollView/Content").Cast<Transform>()
-            .First(slot => slot.gameObject.activeSelf && slot.Find("Name").GetComponent<TextMeshProUGUI>().text.StartsWith(name));
+        private static string[] SlotNames => Slots.Select(slot => slot.Find("Name").GetComponent<TextMeshProUGUI>().text).ToArray();
+        private static Transform Slot(string name) => Slots.First(slot => slot.Find("Name").GetComponent<TextMeshProUGUI>().text.StartsWith(name));
 
         private static void Inspect(string name) => Slot(name).GetComponent<Button>().onClick.Invoke();
 
