@@ -267,8 +267,8 @@ namespace UnityEngine
         internal void Remove()
         {
             m_gameObject.m_components.Remove(this);
-            m_destroyed = true;
             if (m_awoken) Send("OnDestroy");
+            m_destroyed = true;
         }
 
         // Calls a Unity message (Awake, Start, Update, OnDestroy) the script declares, public or not.
@@ -345,8 +345,6 @@ namespace UnityEngine
 
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, localScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
