@@ -288,9 +288,9 @@ public class Inventory
         int max = template.m_shared.m_maxStackSize;
         foreach (ItemDrop.ItemData stack in m_inventory.Where(i => i.m_shared.m_name == template.m_shared.m_name))
         {
-            int added = Math.Min(amount, max - stack.m_stack);
-            stack.m_stack += Math.Max(added, 0);
-            amount -= Math.Max(added, 0);
+            int added = Math.Max(0, Math.Min(amount, max - stack.m_stack));
+            stack.m_stack += added;
+            amount -= added;
         }
         while (amount > 0 && m_inventory.Count < m_width * m_height)
         {
