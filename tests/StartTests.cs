@@ -26,6 +26,9 @@ namespace BrareZa.Tests
                 Assert.True(model.GetComponent<MeshRenderer>().enabled);
                 Assert.NotEmpty(model.GetComponent<MeshFilter>().sharedMesh.triangles);
             }
+            // Every rune stroke lies flat on its face: only its 0.01 depth stands out of the cabinet.
+            Mesh runes = Vault.transform.Find("TrophyVaultCustomModel/Runes").GetComponent<MeshFilter>().sharedMesh;
+            Assert.All(runes.vertices, v => Assert.InRange(Mathf.Min(Mathf.Abs(v.z - 0.168f), Mathf.Abs(v.z + 0.28f)), 0f, 0.0051f));
             Assert.NotNull(Vault.transform.Find("RunicGlow").GetComponent<Light>());
             Assert.Empty(TrophyVault.All);
         }

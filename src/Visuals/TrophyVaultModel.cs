@@ -55,14 +55,14 @@ public static class TrophyVaultModel
             gold.Box(new Vector3(0f, 0.73f, -0.05f), new Vector3(0.94f, 0.04f, 0.48f));
 
             float off = 0.168f;
-            runes.Beam(new Vector3(0f, 0.85f, off), new Vector3(0f, 1.35f, off), 0.025f, 0.01f, Vector3.up);
-            runes.Beam(new Vector3(-0.25f, 1.10f, off), new Vector3(0.25f, 1.10f, off), 0.025f, 0.01f, Vector3.up);
-            runes.Beam(new Vector3(-0.18f, 1.28f, off), new Vector3(0.18f, 0.92f, off), 0.02f, 0.01f, Vector3.up);
-            runes.Beam(new Vector3(-0.18f, 0.92f, off), new Vector3(0.18f, 1.28f, off), 0.02f, 0.01f, Vector3.up);
+            runes.Beam(new Vector3(0f, 0.85f, off), new Vector3(0f, 1.35f, off), 0.025f, 0.01f, Vector3.forward);
+            runes.Beam(new Vector3(-0.25f, 1.10f, off), new Vector3(0.25f, 1.10f, off), 0.025f, 0.01f, Vector3.forward);
+            runes.Beam(new Vector3(-0.18f, 1.28f, off), new Vector3(0.18f, 0.92f, off), 0.02f, 0.01f, Vector3.forward);
+            runes.Beam(new Vector3(-0.18f, 0.92f, off), new Vector3(0.18f, 1.28f, off), 0.02f, 0.01f, Vector3.forward);
             float tableOff = -0.28f;
-            runes.Beam(new Vector3(-0.25f, 0.45f, tableOff), new Vector3(0.25f, 0.45f, tableOff), 0.02f, 0.01f, Vector3.up);
-            runes.Beam(new Vector3(-0.15f, 0.30f, tableOff), new Vector3(0f, 0.55f, tableOff), 0.018f, 0.01f, Vector3.up);
-            runes.Beam(new Vector3(0.15f, 0.30f, tableOff), new Vector3(0f, 0.55f, tableOff), 0.018f, 0.01f, Vector3.up);
+            runes.Beam(new Vector3(-0.25f, 0.45f, tableOff), new Vector3(0.25f, 0.45f, tableOff), 0.02f, 0.01f, Vector3.forward);
+            runes.Beam(new Vector3(-0.15f, 0.30f, tableOff), new Vector3(0f, 0.55f, tableOff), 0.018f, 0.01f, Vector3.forward);
+            runes.Beam(new Vector3(0.15f, 0.30f, tableOff), new Vector3(0f, 0.55f, tableOff), 0.018f, 0.01f, Vector3.forward);
 
             CreateSubPart(modelRoot, "Wood", wood.Build("TrophyVault_Wood"), woodMat);
             CreateSubPart(modelRoot, "Gold", gold.Build("TrophyVault_Gold"), goldMat);
