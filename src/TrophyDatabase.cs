@@ -191,8 +191,8 @@ namespace BrareZa
                 if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null) continue;
 
                 var shared = drop.m_itemData.m_shared;
-                string prefabNameVal = prefab.name;
-                var summonDef = GetBossSummonDef(prefabNameVal);
+                string prefabName = prefab.name;
+                var summonDef = GetBossSummonDef(prefabName);
 
                 if (shared.m_itemType != ItemDrop.ItemData.ItemType.Trophy &&
                     prefab.name.IndexOf("trophy", StringComparison.OrdinalIgnoreCase) < 0 &&
@@ -203,8 +203,8 @@ namespace BrareZa
                 Sprite icon = drop.m_itemData.GetIcon();
                 if (icon == null) continue;
 
-                if (seenPrefabs.Contains(prefabNameVal)) continue;
-                seenPrefabs.Add(prefabNameVal);
+                if (seenPrefabs.Contains(prefabName)) continue;
+                seenPrefabs.Add(prefabName);
 
                 string localized = Localization.instance != null ? Localization.instance.Localize(shared.m_name) : shared.m_name;
 
@@ -220,7 +220,7 @@ namespace BrareZa
                     {
                         if (string.Equals(existing.SharedName, stableKey, StringComparison.OrdinalIgnoreCase))
                         {
-                            RegisterAlias(prefabNameVal, existing.PrefabName);
+                            RegisterAlias(prefabName, existing.PrefabName);
                             break;
                         }
                     }
@@ -229,17 +229,17 @@ namespace BrareZa
 
                 seenSharedNames.Add(stableKey);
 
-                int order = summonDef != null ? summonDef.BiomeOrder : GetOfficialWikiOrder(prefabNameVal, shared.m_name, localized);
-                string bName = summonDef != null ? summonDef.BiomeName : GetBiomeName(order);
+                int order = summonDef != null ? summonDef.BiomeOrder : GetOfficialWikiOrder(prefabName, shared.m_name, localized);
+                string biomeName = summonDef != null ? summonDef.BiomeName : GetBiomeName(order);
                 var entry = new TrophyEntry
                 {
-                    PrefabName = prefabNameVal,
+                    PrefabName = prefabName,
                     SharedName = shared.m_name,
                     LocalizedName = localized,
                     Icon = icon,
                     Drop = drop,
                     BiomeOrder = order,
-                    BiomeName = bName,
+                    BiomeName = biomeName,
                     IsBossSummon = summonDef != null,
                     BossName = summonDef != null ? summonDef.BossName : null,
                     RequiredSummonCount = summonDef != null ? summonDef.RequiredCount : 0,
@@ -247,11 +247,11 @@ namespace BrareZa
                 };
 
                 _allTrophies.Add(entry);
-                _byPrefab[prefabNameVal] = entry;
+                _byPrefab[prefabName] = entry;
 
-                RegisterAlias(prefabNameVal, prefabNameVal);
-                if (!string.IsNullOrEmpty(shared.m_name)) RegisterAlias(shared.m_name, prefabNameVal);
-                if (!string.IsNullOrEmpty(localized)) RegisterAlias(localized, prefabNameVal);
+                RegisterAlias(prefabName, prefabName);
+                if (!string.IsNullOrEmpty(shared.m_name)) RegisterAlias(shared.m_name, prefabName);
+                if (!string.IsNullOrEmpty(localized)) RegisterAlias(localized, prefabName);
             }
 
             _allTrophies.Sort((a, b) =>

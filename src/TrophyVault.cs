@@ -59,9 +59,9 @@ namespace BrareZa
             string title = $"<color=#ffcc00><b>{name}</b></color>";
             string counts = $"<color=#88ccff>Trophies & Boss Tributes: <b>{total}</b> ({distinct} types)</color>";
             string actionE = $"[<color=yellow><b>E</b></color>] Open Trophy Vault";
-            string actionF = $"[<color=yellow><b>1-8</b></color>] Quick Deposit Trophy / Offering";
+            string actionHotbar = $"[<color=yellow><b>1-8</b></color>] Quick Deposit Trophy / Offering";
 
-            return title + "\n" + counts + "\n" + actionE + "\n" + actionF;
+            return title + "\n" + counts + "\n" + actionE + "\n" + actionHotbar;
         }
 
         public string GetHoverName()

@@ -157,8 +157,8 @@ namespace BrareZa
         
         if (iron != null) reqs.Add(new Piece.Requirement { m_resItem = iron, m_amount = 2, m_recover = true });
 
-        ItemDrop claw = ObjectDB.instance.GetItemPrefab("BoneFragments")?.GetComponent<ItemDrop>();
-        if (claw != null) reqs.Add(new Piece.Requirement { m_resItem = claw, m_amount = 5, m_recover = true });
+        ItemDrop boneFragments = ObjectDB.instance.GetItemPrefab("BoneFragments")?.GetComponent<ItemDrop>();
+        if (boneFragments != null) reqs.Add(new Piece.Requirement { m_resItem = boneFragments, m_amount = 5, m_recover = true });
 
         piece.m_resources = reqs.ToArray();
         piece.m_category = Piece.PieceCategory.Furniture;

@@ -1326,14 +1326,14 @@ namespace BrareZa.UI
             foreach (ItemDrop.ItemData item in items)
             {
                 if (item == null || item.m_dropPrefab == null || item.m_shared == null) continue;
-                string prefix = item.m_dropPrefab.name;
+                string prefabName = item.m_dropPrefab.name;
                 
-                bool isTrophy = item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy || prefix.StartsWith("Trophy", StringComparison.OrdinalIgnoreCase);
-                bool isBossItem = TrophyDatabase.IsBossSummonItem(prefix);
+                bool isTrophy = item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy || prefabName.StartsWith("Trophy", StringComparison.OrdinalIgnoreCase);
+                bool isBossItem = TrophyDatabase.IsBossSummonItem(prefabName);
 
                 if (!isTrophy && !isBossItem) continue;
 
-                string canonical = TrophyDatabase.GetCanonicalPrefab(prefix);
+                string canonical = TrophyDatabase.GetCanonicalPrefab(prefabName);
                 int amount = item.m_stack;
                 
                 _currentVault.DepositTrophy(canonical, amount);

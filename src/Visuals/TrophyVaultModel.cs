@@ -17,19 +17,19 @@ public static class TrophyVaultModel
         }
 
         // Material source: cloned from vanilla dark wood (piece_darkwood_arch)
-        Material cachedMat = null;
+        Material sourceMat = null;
         GameObject piece = scene.GetPrefab("piece_darkwood_arch") ?? scene.GetPrefab("piece_chest_blackmetal");
         if (piece != null)
         {
             Renderer renderer = piece.GetComponentInChildren<Renderer>();
-            if (renderer != null && renderer.sharedMaterial != null) cachedMat = renderer.sharedMaterial;
+            if (renderer != null && renderer.sharedMaterial != null) sourceMat = renderer.sharedMaterial;
         }
-        if (cachedMat == null)
+        if (sourceMat == null)
         {
             Renderer renderer = root.GetComponentInChildren<Renderer>();
-            if (renderer != null && renderer.sharedMaterial != null) cachedMat = renderer.sharedMaterial;
+            if (renderer != null && renderer.sharedMaterial != null) sourceMat = renderer.sharedMaterial;
         }
-        Material woodMat = cachedMat != null ? new Material(cachedMat) : new Material(Shader.Find("Standard"));
+        Material woodMat = sourceMat != null ? new Material(sourceMat) : new Material(Shader.Find("Standard"));
             woodMat.color = new Color(0.18f, 0.14f, 0.10f);
             Material goldMat = new(woodMat) { color = new Color(0.85f, 0.70f, 0.25f) };
             Material emissionMat = new(woodMat) { color = new Color(0.20f, 0.85f, 1f) };
