@@ -350,7 +350,7 @@ namespace BrareZa
                 Piece piece = TrophyVaultPrefabs.VaultPrefab.GetComponent<Piece>();
                 if (piece != null)
                 {
-                    var known = KnownRecipesField.GetValue(__instance) as System.Collections.Generic.HashSet<string>;
+                    var known = KnownRecipesField.GetValue(__instance) as HashSet<string>;
                     if (known != null && !known.Contains(piece.m_name))
                     {
                         known.Add(piece.m_name);
@@ -464,7 +464,7 @@ namespace BrareZa
         }
 
         private static readonly System.Reflection.FieldInfo InstancesField = 
-            HarmonyLib.AccessTools.Field(typeof(ItemDrop), "s_instances");
+            AccessTools.Field(typeof(ItemDrop), "s_instances");
 
         private void ScanAndPickup()
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using BrareZa.Visuals;
@@ -63,7 +62,7 @@ namespace BrareZa
       VaultPrefab.AddComponent<TrophyVault>();
 
       // Visual model on top of the cloned cabinet.
-      BrareZa.Visuals.TrophyVaultModel.Build(VaultPrefab, scene);
+      TrophyVaultModel.Build(VaultPrefab, scene);
 
       // Attempt to load custom icon from embedded Base64 resource
       try

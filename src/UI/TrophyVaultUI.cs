@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -428,8 +424,7 @@ namespace BrareZa.UI
                 outline.effectColor = new Color(0.4f, 0.32f, 0.20f, 0.6f);
 
                 Button btn = btnGo.AddComponent<Button>();
-                string captured = label;
-                btn.onClick.AddListener(() => SetBiomeFilter(captured));
+                btn.onClick.AddListener(() => SetBiomeFilter(label));
 
                 GameObject txtGo = new GameObject("Text", typeof(RectTransform));
                 txtGo.transform.SetParent(btnGo.transform, false);
