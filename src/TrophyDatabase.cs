@@ -329,7 +329,7 @@ namespace BrareZa
             if (lower.Contains("hatchling") || lower.Contains("drake")) return 32;
             if (lower.Contains("fenring")) return 33;
             if (lower.Contains("cultist_hildir") || lower.Contains("geirrhafa")) return 38;
-            if (lower.Contains("cultist")) return 34;
+            if (lower.Contains("cultist")) return 31;
             if (lower.Contains("ulv")) return 35;
             if (lower.Contains("bat")) return 37;
             if (lower.Contains("sgolem") || lower.Contains("stonegolem") || lower.Contains("golem")) return 34;

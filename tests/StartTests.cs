@@ -58,6 +58,7 @@ namespace BrareZa.Tests
             Assert.Equal(("Ancient seed", "Black Forest", true, "The Elder", 3), (seed.LocalizedName, seed.BiomeName, seed.IsBossSummon, seed.BossName, seed.RequiredSummonCount));
             Assert.Equal("Eikthyr", TrophyDatabase.Find("TrophyDeer").BossName);
             Assert.Equal("Swamp", TrophyDatabase.Find("TrophyDraugr").BiomeName);
+            Assert.Equal(31, TrophyDatabase.GetOfficialWikiOrder("TrophyCultistFire"));
 
             Assert.Equal("TrophyFrostTroll", TrophyDatabase.GetCanonicalPrefab("TrophyTroll"));
             Assert.Equal("TrophyFrostTroll", TrophyDatabase.GetCanonicalPrefab("Troll trophy"));
