@@ -198,6 +198,12 @@ namespace TMPro
     {
     }
 
+    // The font asset that TextMeshPro's settings name as the default.
+    public static class TMP_Settings
+    {
+        public static TMP_FontAsset defaultFontAsset { get; } = new TMP_FontAsset { name = "LiberationSans SDF" };
+    }
+
     public class TMP_Text : UnityEngine.UI.Graphic
     {
         public TMP_FontAsset font;

@@ -441,17 +441,6 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
-    public static class Resources
-    {
-        private static readonly Dictionary<string, Object> s_builtin = new Dictionary<string, Object>();
-
-        public static T GetBuiltinResource<T>(string path) where T : Object, new()
-        {
-            if (!s_builtin.TryGetValue(path, out Object resource)) s_builtin[path] = resource = new T { name = path };
-            return (T)resource;
-        }
-    }
-
     public static class LayerMask
     {
         // Only Unity's built-in layers carry names here.

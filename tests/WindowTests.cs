@@ -48,6 +48,19 @@ namespace BrareZa.Tests
         }
 
         [Fact]
+        public void Built_without_the_inventory_font_its_labels_take_the_default_font()
+        {
+            TextMeshProUGUI containerName = InventoryGui.instance.m_containerName;
+            Object.Destroy(Window.gameObject);
+            InventoryGui.instance.m_containerName = null;
+            _vault.Interact(Player, false, false);
+            InventoryGui.instance.m_containerName = containerName;
+            TMP_FontAsset font = Window.Find("Header/Title").GetComponent<TextMeshProUGUI>().font;
+            Object.Destroy(Window.gameObject);
+            Assert.Same(TMP_Settings.defaultFontAsset, font);
+        }
+
+        [Fact]
         public void Biome_tabs_and_the_search_filter_the_slots()
         {
             Click("BiomeTabsBar/Tab_Meadows");

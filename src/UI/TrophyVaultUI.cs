@@ -1359,7 +1359,7 @@ namespace BrareZa.UI
             {
                 return InventoryGui.instance.m_containerName.font;
             }
-            return Resources.GetBuiltinResource<TMP_FontAsset>("Arial.ttf");
+            return TMP_Settings.defaultFontAsset;
         }
     }
 }
